@@ -5,6 +5,6 @@ using UnityEngine;
 
 namespace MidgardPlus.Minds
 {
-    public enum NpcKind { Villager, Companion, Trader, Raven, Dvergr, Other }
+    public enum NpcKind { Villager, Companion, Trader, Raven, Dvergr, Other, Chief }
     public enum ServiceKind { OpenAiCompatible, Anthropic }
 }

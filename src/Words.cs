@@ -61,7 +61,7 @@ namespace MidgardPlus.Minds
         /// counts as empty. For example, "{0} has {1}" with ["minds_smith", "$coins"] puts the
         /// translated smith text in {0} and item("$coins") in {1}.
         /// </summary>
-        public static string Format(string language, string key, IList<string> args, Func<string, string> item)
+        public static string Format(string language, string key, IList<string> args, Func<string, string> item = null)
         {
             string template = In(language, key);
             object[] values = new object[args != null ? args.Count : 0];
