@@ -29,7 +29,14 @@ namespace UnityEngine
             foreach (var c in copy.Components.ToList()) GameObject.Wake(c);
             return copy as T;
         }
-        public static void Destroy(Object target) { if (target != null) target.Destroyed = true; if (target is GameObject g) GameObject.All.Remove(g); }
+        /// <summary>Marks the object gone; a game object takes its components with it, and each gets its OnDestroy.</summary>
+        public static void Destroy(Object target)
+        {
+            if (target is null || target.Destroyed) return;
+            target.Destroyed = true;
+            if (target is GameObject g) { GameObject.All.Remove(g); foreach (var c in g.Components) Destroy(c); }
+            else target.GetType().GetMethod("OnDestroy", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.Invoke(target, null);
+        }
         public static void DontDestroyOnLoad(Object target) { }
         public static T[] FindObjectsOfType<T>() where T : Object =>
             GameObject.All.SelectMany(g => g.Components).OfType<T>().ToArray();
@@ -65,8 +72,15 @@ namespace UnityEngine
         /// components are not woken until it is instantiated.</summary>
         public bool IsPrefab { get; private set; }
         public static GameObject Prefab(string name) { var go = new GameObject(name) { IsPrefab = true }; All.Remove(go); return go; }
-        internal static void Wake(Component c) =>
-            c.GetType().GetMethod("Awake", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.Invoke(c, null);
+        /// <summary>Runs the component's Awake, the nearest one up its class chain.</summary>
+        internal static void Wake(Component c)
+        {
+            for (var type = c.GetType(); type != null; type = type.BaseType)
+            {
+                var awake = type.GetMethod("Awake", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly);
+                if (awake != null) { awake.Invoke(c, null); return; }
+            }
+        }
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
         public T GetComponentInChildren<T>() => GetComponent<T>();
         public T GetComponentInParent<T>() => GetComponent<T>();
