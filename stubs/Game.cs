@@ -249,6 +249,7 @@ public class Character : MonoBehaviour
     public float m_health = 100f;
     protected float health = -1f;
     protected bool dead;
+    protected HitData m_lastHit;
     public static List<Character> GetAllCharacters() { characters.RemoveAll(c => !c); return characters; }
     void Awake() { characters.Add(this); health = m_health; }
     public Faction GetFaction() => m_faction;
@@ -261,12 +262,13 @@ public class Character : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual string GetHoverName() => m_name;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public virtual string GetHoverText() => m_name;
+    public virtual string GetHoverText() => GetHoverName();
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         if (dead || hit == null) return;
         if (health < 0f) health = m_health;
+        m_lastHit = hit;
         health -= hit.m_damage.GetTotalDamage();
         Debug.Log(GetHoverName() + " takes " + hit.m_damage.GetTotalDamage().ToString("0") + " damage, " + Mathf.Max(0f, health).ToString("0") + " health left");
         if (health <= 0f) OnDeath();
@@ -372,7 +374,7 @@ public sealed class Trader : MonoBehaviour
         return true;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public string GetHoverText() => m_name;
+    public string GetHoverText() => Localization.instance.Localize(m_name);
 }
 
 public sealed class StoreGui : MonoBehaviour

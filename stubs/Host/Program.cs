@@ -43,6 +43,8 @@ static class Program
         Paths.BepInExRootPath = Path.GetFullPath(args.Length > 0 ? args[0] : "BepInEx");
         int port = FreePort();
         ServiceStandIn.StandIn.Start(port);
+        // The fix and talk suites of the test pilot call the local default port of their own.
+        try { ServiceStandIn.StandIn.Start(11434); } catch (HttpListenerException) { Debug.Log("Host: port 11434 is taken, the pilot's fix and talk suites will not reach the stand-in"); }
         string endpoint = "http://127.0.0.1:" + port + "/v1";
         WriteConfig(endpoint);
         // The test pilot reads its service from these two.
@@ -131,7 +133,7 @@ static class Program
                     if (word[0] == "buy") StoreGui.instance.BuySelectedItem(); else StoreGui.instance.SellItem();
                     StoreGui.instance.Hide();
                 }
-                Debug.Log("Host: coins " + StoreGui.instance.m_coins + ", carrying " + string.Join(", ", me.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + " x" + i.m_stack)));
+                Debug.Log("Host: coins " + StoreGui.instance.m_coins + ", carrying " + string.Join(", ", me.GetInventory().GetAllItems().Select(i => Localization.instance.Localize(i.m_shared.m_name) + " x" + i.m_stack)));
                 break;
             case "pick":
                 var crop = UnityEngine.Object.FindObjectsOfType<Pickable>().OrderBy(p => Vector3.Distance(p.transform.position, me.transform.position)).FirstOrDefault();
@@ -179,9 +181,10 @@ static class Program
 
     static GameObject Named(string name) =>
         UnityEngine.Object.FindObjectsOfType<Character>().Select(c => (c.gameObject, Name: c.GetHoverName()))
-            .Concat(UnityEngine.Object.FindObjectsOfType<Trader>().Select(t => (t.gameObject, Name: t.m_name)))
+            .Concat(UnityEngine.Object.FindObjectsOfType<Trader>().Select(t => (t.gameObject, Name: Localization.instance.Localize(t.m_name))))
             .Concat(UnityEngine.Object.FindObjectsOfType<Raven>().Select(r => (r.gameObject, Name: r.GetHoverText())))
-            .FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)).gameObject;
+            .FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(Utils.GetPrefabName(p.gameObject), name, StringComparison.OrdinalIgnoreCase)).gameObject;
 
     /// <summary>The game's own growth: once hours pass, every sapling is a ripe crop.</summary>
     static void Grow()

@@ -34,6 +34,7 @@ namespace ServiceStandIn
         {
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Prefixes.Add("http://localhost:" + port + "/");
             listener.Start();
             new Thread(() =>
             {
