@@ -120,7 +120,13 @@ public sealed class ZDOMan
         return zdo;
     }
     public ZDO GetZDO(ZDOID id) => All.TryGetValue(id, out ZDO zdo) ? zdo : null;
-    public void DestroyZDO(ZDO zdo) { if (zdo != null) All.Remove(zdo.m_uid); }
+    /// <summary>The object of a destroyed ZDO leaves the scene with it.</summary>
+    public void DestroyZDO(ZDO zdo)
+    {
+        if (zdo == null) return;
+        All.Remove(zdo.m_uid);
+        if (ZNetScene.instance != null && ZNetScene.instance.Instances.Remove(zdo.m_uid, out GameObject go)) UnityEngine.Object.Destroy(go);
+    }
     /// <summary>Adds the next page of ZDOs with that prefab; true once the whole list is done.</summary>
     public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
     {

@@ -34,7 +34,12 @@ namespace UnityEngine
         {
             if (target is null || target.Destroyed) return;
             target.Destroyed = true;
-            if (target is GameObject g) { GameObject.All.Remove(g); foreach (var c in g.Components) Destroy(c); }
+            if (target is GameObject g)
+            {
+                GameObject.All.Remove(g);
+                foreach (var c in g.Components) Destroy(c);
+                foreach (var child in GameObject.All.Where(o => o.transform.parent == g.transform).ToList()) Destroy(child);
+            }
             else target.GetType().GetMethod("OnDestroy", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.Invoke(target, null);
         }
         public static void DontDestroyOnLoad(Object target) { }

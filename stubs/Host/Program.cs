@@ -32,7 +32,7 @@ using MidgardPlus.Minds;
 using UnityEngine;
 using UnityEngine.UI;
 
-static class Program
+public static class Program
 {
     const float Frame = 0.05f;
     static Player me;
@@ -40,21 +40,7 @@ static class Program
 
     static void Main(string[] args)
     {
-        Paths.BepInExRootPath = Path.GetFullPath(args.Length > 0 ? args[0] : "BepInEx");
-        int port = FreePort();
-        ServiceStandIn.StandIn.Start(port);
-        // The fix and talk suites of the test pilot call the local default port of their own.
-        try { ServiceStandIn.StandIn.Start(11434); } catch (HttpListenerException) { Debug.Log("Host: port 11434 is taken, the pilot's fix and talk suites will not reach the stand-in"); }
-        string endpoint = "http://127.0.0.1:" + port + "/v1";
-        WriteConfig(endpoint);
-        // The test pilot reads its service from these two.
-        Environment.SetEnvironmentVariable("MINDS_PILOT_ENDPOINT", endpoint);
-        Environment.SetEnvironmentVariable("MINDS_PILOT_MODEL", "stand-in");
-        BuildWorld();
-        manager = new GameObject("BepInEx_Manager");
-        manager.AddComponent<Plugin>();
-        Debug.Log("Host: the world is up, the service stand-in answers at " + endpoint);
-
+        Start(args.Length > 0 ? args[0] : "BepInEx");
         var lines = new BlockingCollection<string>();
         new Thread(() => { string line; while ((line = System.Console.ReadLine()) != null) lines.Add(line); lines.CompleteAdding(); }) { IsBackground = true }.Start();
         while (true)
@@ -68,6 +54,26 @@ static class Program
         }
         UnityEngine.Object.Destroy(manager);
         Debug.Log("Host: goodbye");
+    }
+
+    /// <summary>Starts the stand-in service, writes the config, builds the world and loads the add-on.</summary>
+    public static string Start(string root)
+    {
+        Paths.BepInExRootPath = Path.GetFullPath(root);
+        int port = FreePort();
+        ServiceStandIn.StandIn.Start(port);
+        // The fix and talk suites of the test pilot call the local default port of their own.
+        try { ServiceStandIn.StandIn.Start(11434); } catch (HttpListenerException) { Debug.Log("Host: port 11434 is taken, the pilot's fix and talk suites will not reach the stand-in"); }
+        string endpoint = "http://127.0.0.1:" + port + "/v1";
+        WriteConfig(endpoint);
+        // The test pilot reads its service from these two.
+        Environment.SetEnvironmentVariable("MINDS_PILOT_ENDPOINT", endpoint);
+        Environment.SetEnvironmentVariable("MINDS_PILOT_MODEL", "stand-in");
+        BuildWorld();
+        manager = new GameObject("BepInEx_Manager");
+        manager.AddComponent<Plugin>();
+        Debug.Log("Host: the world is up, the service stand-in answers at " + endpoint);
+        return endpoint;
     }
 
     static int FreePort()
@@ -97,7 +103,7 @@ static class Program
         });
     }
 
-    static void Tick()
+    public static void Tick()
     {
         if (ZNet.instance != null) ZNet.instance.m_time += Frame;
         Frames.Step(Frame);
@@ -105,7 +111,8 @@ static class Program
         UnityEngine.Input.Down.Clear();
     }
 
-    static bool Act(string line)
+    /// <summary>One typed line, as the player; false ends the program.</summary>
+    public static bool Act(string line)
     {
         string[] word = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
         string rest = word.Length > 1 ? word[1] : "";
@@ -149,6 +156,7 @@ static class Program
                 break;
             case "die":
                 me.Damage(Blow(Character.GetAllCharacters().FirstOrDefault(c => c.m_faction == Character.Faction.ForestMonsters), 10000f));
+                Respawn(Vector3.zero);
                 break;
             case "go": string[] at = rest.Split(' '); me.transform.position = new Vector3(float.Parse(at[0]), 0f, float.Parse(at[1])); break;
             case "hours":
@@ -196,6 +204,19 @@ static class Program
             Spawn(ripe, plant.transform.position);
             ZNetScene.instance.Destroy(plant.gameObject);
         }
+    }
+
+    /// <summary>The player wakes at a spot, as after joining or dying.</summary>
+    static void Respawn(Vector3 at)
+    {
+        if (me != null) ZNetScene.instance.Destroy(me.gameObject);
+        var player = new GameObject("Player");
+        player.transform.position = at;
+        player.AddComponent<ZNetView>();
+        me = player.AddComponent<Player>();
+        me.m_playerName = "Ragna";
+        Player.m_localPlayer = me;
+        me.GetInventory().GetAllItems().Add(new ItemDrop.ItemData { m_shared = { m_name = "$item_wood" }, m_stack = 5 });
     }
 
     static GameObject Spawn(GameObject prefab, Vector3 at) => UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity);
@@ -303,12 +324,7 @@ static class Program
         companion.AddComponent<Tameable>();
 
         // The world: the player at the middle, the village to the east.
-        var player = new GameObject("Player");
-        player.AddComponent<ZNetView>();
-        me = player.AddComponent<Player>();
-        me.m_playerName = "Ragna";
-        Player.m_localPlayer = me;
-        me.GetInventory().GetAllItems().Add(new ItemDrop.ItemData { m_shared = { m_name = "$item_wood" }, m_stack = 5 });
+        Respawn(Vector3.zero);
         var centre = new Vector3(20f, 0f, 0f);
         VillageLife.All.Add(new VillageLife.Place { Centre = centre, Start = true, Clan = 1, Name = "Birchholm" });
         ZoneSystem.instance.m_locationInstances[new Vector2i(0, 0)] = new ZoneSystem.LocationInstance

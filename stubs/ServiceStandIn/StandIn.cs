@@ -159,7 +159,8 @@ namespace ServiceStandIn
             var spare = new[] { "build", "craft", "farm", "gather" }.Where(plans.Contains).DefaultIfEmpty(plans.FirstOrDefault()).ToList();
             for (int i = 0, next = 0; i < folk.Count && plans.Count > 0; i++)
             {
-                string plan = plans.FirstOrDefault(p => folk[i].Role.StartsWith(p, StringComparison.Ordinal)) ?? spare[next++ % spare.Count];
+                string plan = plans.FirstOrDefault(p => folk[i].Role.StartsWith(p, StringComparison.Ordinal))
+                    ?? (folk[i].Role == "child" && plans.Contains("help") ? "help" : spare[next++ % spare.Count]);
                 rows.Add(new JsonObject { ["npc"] = folk[i].Name, ["do"] = plan, ["with"] = "", ["why"] = "fits a " + folk[i].Role });
             }
             var chosen = new JsonArray();
