@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Object = UnityEngine.Object;
 using System.Linq;
 using HarmonyLib;
@@ -34,6 +35,18 @@ namespace MidgardPlus.Minds.Tests
             Assert.False(ChatLine.LastFallback);
             Assert.Contains(Store.AllNpcs(), n => n.Kind == NpcKind.Villager
                 && n.Players.Values.Any(p => p.Recent.Any(t => t.Text.Contains("how goes the harvest"))));
+        }
+
+        [Fact]
+        public void LeavingTheWorldWritesWhatTheFolkRememberToDisk()
+        {
+            int before = ChatLine.Answers;
+            World.Act("go 18 0", "key Alt+T", "type Remember the red shield.", "key Enter");
+            Assert.True(World.Until(() => ChatLine.Answers > before));
+            World.Act("key Esc");
+            string folder = Store.Folder();
+            Api.MidgardApi.RaiseWorldLeft();
+            Assert.Contains(Directory.GetFiles(folder, "*.json", SearchOption.AllDirectories), f => File.ReadAllText(f).Contains("red shield"));
         }
 
         [Fact]
