@@ -27,10 +27,7 @@ namespace MidgardPlus.Minds.Tests
         [Fact]
         public void TalkWithAVillagerGetsTheServiceReplyAndIsRemembered()
         {
-            int before = ChatLine.Answers;
-            World.Act("go 18 0", "key Alt+T", "type Hail, how goes the harvest?", "key Enter");
-            Assert.True(World.Until(() => ChatLine.Answers > before));
-            World.Act("key Esc");
+            Assert.True(World.TalkInTheVillage("Hail, how goes the harvest?"));
             Assert.Contains("how goes the harvest", ChatLine.LastSaid);
             Assert.False(ChatLine.LastFallback);
             Assert.Contains(Store.AllNpcs(), n => n.Kind == NpcKind.Villager
@@ -40,10 +37,7 @@ namespace MidgardPlus.Minds.Tests
         [Fact]
         public void LeavingTheWorldWritesWhatTheFolkRememberToDisk()
         {
-            int before = ChatLine.Answers;
-            World.Act("go 18 0", "key Alt+T", "type Remember the red shield.", "key Enter");
-            Assert.True(World.Until(() => ChatLine.Answers > before));
-            World.Act("key Esc");
+            Assert.True(World.TalkInTheVillage("Remember the red shield."));
             string folder = Store.Folder();
             Api.MidgardApi.RaiseWorldLeft();
             Assert.Contains(Directory.GetFiles(folder, "*.json", SearchOption.AllDirectories), f => File.ReadAllText(f).Contains("red shield"));

@@ -26,6 +26,16 @@ namespace MidgardPlus.Minds.Tests
             foreach (string line in lines) { Program.Act(line); Program.Tick(); }
         }
 
+        /// <summary>Walks into the village, says the words with the talk key and waits for the answer.</summary>
+        public static bool TalkInTheVillage(string words)
+        {
+            int before = MidgardPlus.Minds.ChatLine.Answers;
+            Act("go 18 0", "key Alt+T", "type " + words, "key Enter");
+            bool answered = Until(() => MidgardPlus.Minds.ChatLine.Answers > before);
+            Act("key Esc");
+            return answered;
+        }
+
         /// <summary>Ticks until the condition holds, for at most the given real seconds.</summary>
         public static bool Until(Func<bool> done, double seconds = 20)
         {
