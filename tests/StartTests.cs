@@ -35,6 +35,23 @@ namespace MidgardPlus.Minds.Tests
         }
 
         [Fact]
+        public void WithVoicesOnTheReplyIsSpokenByTheVoiceService()
+        {
+            // The local engine's packages count as fetched, so no run goes to their download
+            // address; the engine itself cannot load here, and the cloud voice speaks.
+            foreach (string package in new[] { Voice.SherpaPackage, Voice.KokoroPackage })
+                Directory.CreateDirectory(Path.Combine(Voice.Folder(), package));
+            int before = Voice.Played;
+            Voice.On.Value = true;
+            try
+            {
+                Assert.True(World.TalkInTheVillage("Speak up, friend."));
+                Assert.True(World.Until(() => Voice.Played > before));
+            }
+            finally { Voice.On.Value = false; }
+        }
+
+        [Fact]
         public void LeavingTheWorldWritesWhatTheFolkRememberToDisk()
         {
             Assert.True(World.TalkInTheVillage("Remember the red shield."));

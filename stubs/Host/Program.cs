@@ -333,11 +333,16 @@ public static class Program
         for (int i = 0; i < names.Length; i++)
         {
             var villager = Folk<Humanoid>(Village.VillagerPrefab, names[i], centre + new Vector3(i - 2f, 0f, i % 2 == 0 ? 1.5f : -1.5f));
+            villager.gameObject.AddComponent<VisEquipment>();
             var zdo = villager.GetComponent<ZNetView>().GetZDO();
             zdo.Set(Village.NameKey, names[i]);
+            // The body: 0 a man's, 1 a woman's.
+            zdo.Set(ZDOVars.s_modelIndex, i % 2 == 0 ? 1 : 0);
             VillageLore.Roles[zdo.m_uid] = i;
         }
         Spawn(haldor, new Vector3(3f, 0f, 0f));
+        ZoneSystem.instance.m_locationInstances[new Vector2i(0, 1)] = new ZoneSystem.LocationInstance
+            { m_location = new ZoneSystem.ZoneLocation { m_prefabName = "Vendor_BlackForest" }, m_position = new Vector3(3f, 0f, 0f) };
         Spawn(companion, new Vector3(-2f, 0f, 1f));
         var raven = new GameObject("Raven");
         raven.transform.position = new Vector3(0f, 2f, 3f);
