@@ -158,5 +158,45 @@ namespace MidgardPlus.Minds.Tests
             Assert.Equal("piece_chest_wood", result.Orders.Single(o => o.Kind == "build").Pieces.Single().Prefab);
             Assert.Equal(20 + 2 - 10, village.Count("Wood"));
         }
+
+        [Fact]
+        public void ATalkActionStandsOnlyOnWhatTheGroundsBack()
+        {
+            Assert.Equal("none", Replies.Check("follow", NpcKind.Villager, new Grounds { OwnsCompanion = true }));
+            Assert.Equal("none", Replies.Check("hostile", NpcKind.Villager, new Grounds { Standing = -20 }));
+            Assert.Equal("hostile", Replies.Check(" HOSTILE ", NpcKind.Villager, new Grounds { Insulted = true }));
+            Assert.Equal("refuse_trade", Replies.Check("refuse_trade", NpcKind.Trader, new Grounds { Standing = -1 }));
+            Assert.Equal("none", Replies.Check("offer_work", NpcKind.Villager, null));
+            Assert.Equal("Swamp", Replies.Pick("the swamp!", TalkAction.Biomes, null));
+            Assert.Equal("", Replies.Pick("the moon", TalkAction.Biomes, null));
+        }
+
+        [Fact]
+        public void TheRateGateCountsEachOneWithinItsWindow()
+        {
+            var gate = new RateGate();
+            Assert.True(gate.Allow("p", 0, 2, 60));
+            Assert.True(gate.Allow("p", 1, 2, 60));
+            Assert.False(gate.Allow("p", 2, 2, 60));
+            Assert.True(gate.Allow("q", 2, 2, 60));
+            Assert.True(gate.Allow("p", 61, 2, 60));
+        }
+
+        [Fact]
+        public void ARivalTauntsOnlyWithWhatHappened()
+        {
+            var rival = Warband.Make("rv_1", "Greydwarf", "Greydwarf", "BlackForest", 7);
+            Assert.Equal(Warband.FirstMeeting, Warband.TauntChoices(rival, "p1"));
+            rival.Wins = 1;
+            rival.LastWeapon = "Axe";
+            Assert.Equal(new[] { "minds_taunt_1", "minds_taunt_3", "minds_taunt_4", "minds_taunt_2" }, Warband.TauntChoices(rival, "p1"));
+            var taunt = Warband.Taunt(rival, "p1", 3);
+            rival.Taunt = Words.Format("English", taunt.Key, taunt.Args);
+            rival.TauntLanguage = "English";
+            Assert.True(Warband.TauntStillTrue(rival, "p1", "English"));
+            rival.Escapes = 1;
+            Assert.False(Warband.TauntStillTrue(rival, "p1", "English"));
+            Assert.Equal("minds_biome_blackforest", Warband.BiomeKey(rival.Biome));
+        }
     }
 }
