@@ -48,7 +48,9 @@ public static class Program
             Tick();
             if (lines.TryTake(out string line, (int)(Frame * 1000)))
             {
-                if (!Act(line.Trim())) break;
+                // A " #" starts a comment, as in the README's example.
+                int comment = line.IndexOf(" #", StringComparison.Ordinal);
+                if (!Act((comment >= 0 ? line.Substring(0, comment) : line).Trim())) break;
             }
             else if (lines.IsCompleted) break;
         }
