@@ -87,12 +87,19 @@ public static class Program
         return port;
     }
 
-    /// <summary>Turns on what a run needs and points the add-on's service and voice at the stand-in.</summary>
+    /// <summary>Turns on what a run needs and points the add-on's service and voice at this run's stand-in.</summary>
     static void WriteConfig(string endpoint)
     {
         Directory.CreateDirectory(Paths.ConfigPath);
         string file = Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg");
-        if (File.Exists(file)) return;
+        if (File.Exists(file))
+        {
+            // An earlier run's file keeps the user's settings; only the stand-in's port is new.
+            var config = new BepInEx.Configuration.ConfigFile(file, false);
+            config.Bind("Living Minds - Service", "Endpoint", "").Value = endpoint;
+            config.Bind("Living Minds - Voice", "Voice service endpoint", "").Value = endpoint;
+            return;
+        }
         File.WriteAllLines(file, new[]
         {
             "[Living Minds]", "Living Minds = true", "Talk with village folk = true", "Talk with companions = true",
