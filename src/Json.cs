@@ -297,9 +297,10 @@ namespace MidgardPlus.Minds
 
         private static void Put(StringBuilder into, object value, int depth)
         {
-            // Past the nesting limit the rest of that branch is written as null, so a very deep or
-            // cyclic structure still ends in valid JSON instead of unbounded recursion.
-            if (depth > Deepest)
+            // At the nesting limit the rest of that branch is written as null, so a very deep or
+            // cyclic structure still ends in valid JSON that Parse reads back, instead of unbounded
+            // recursion.
+            if (depth >= Deepest)
             {
                 into.Append("null");
                 return;

@@ -22,7 +22,7 @@ namespace MidgardPlus.Minds
                 list.Add(new Dictionary<string, object>
                 {
                     ["id"] = r.Id, ["prefab"] = r.Prefab, ["kind"] = r.Kind, ["biome"] = r.Biome,
-                    ["name"] = r.Name, ["epithet"] = r.Epithet, ["wins"] = r.Wins, ["kills"] = r.PlayerKills,
+                    ["name"] = r.Name, ["epithet"] = r.Epithet, ["wins"] = r.Wins, ["duel_wins"] = r.DuelWins, ["kills"] = r.PlayerKills,
                     ["escapes"] = r.Escapes, ["traits"] = r.Traits, ["returned"] = r.Returned,
                     ["fallen"] = r.Fallen, ["gone"] = r.Gone, ["chief"] = r.Chief, ["zuser"] = r.ZdoUser,
                     ["zid"] = (long)r.ZdoId, ["taunt"] = r.Taunt, ["taunt_language"] = r.TauntLanguage,
@@ -55,7 +55,7 @@ namespace MidgardPlus.Minds
                 var rival = new Rival
                 {
                     Id = Json.Text(data, "id", ""), Prefab = Json.Text(data, "prefab", ""), Kind = Json.Text(data, "kind", ""), Biome = Json.Text(data, "biome", ""),
-                    Name = Json.Text(data, "name", ""), Epithet = Json.Text(data, "epithet", ""), Wins = Json.Whole(data, "wins", 0), PlayerKills = Json.Whole(data, "kills", 0), Escapes = Json.Whole(data, "escapes", 0), Traits = Json.Whole(data, "traits", 0),
+                    Name = Json.Text(data, "name", ""), Epithet = Json.Text(data, "epithet", ""), Wins = Json.Whole(data, "wins", 0), DuelWins = Json.Whole(data, "duel_wins", 0), PlayerKills = Json.Whole(data, "kills", 0), Escapes = Json.Whole(data, "escapes", 0), Traits = Json.Whole(data, "traits", 0),
                     Returned = Json.Flag(data, "returned", false), Fallen = Json.Flag(data, "fallen", false), Gone = Json.Flag(data, "gone", false), Chief = Json.Flag(data, "chief", false),
                     ZdoUser = Json.Long(data, "zuser", 0), ZdoId = (uint)Json.Long(data, "zid", 0), Taunt = Json.Text(data, "taunt", ""), TauntLanguage = Json.Text(data, "taunt_language", ""),
                     TauntFacts = Json.Text(data, "taunt_facts", ""), LastWeapon = Json.Text(data, "weapon", ""), Born = Math.Max(1, Json.Whole(data, "born", 0)), RoseDay = Json.Whole(data, "rose_day", 0), ChiefDay = Json.Whole(data, "chief_day", 0), FellDay = Json.Whole(data, "fell_day", 0), FellBy = Json.Text(data, "fell_by", ""), ReturnDay = Json.Whole(data, "return_day", 0)

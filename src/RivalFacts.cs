@@ -233,11 +233,11 @@ namespace MidgardPlus.Minds
                 // A dead rival named with a life cue and no death cue is wrong. "Skarn leads the
                 // trolls." flags a dead Skarn, but "Skarn fell, no longer leading." does not,
                 // because "fell" is a death cue.
-                if (match.Dead && !dying && Cue(low, AliveCues)) return match.FullName;
+                if (match.Dead && !dying && Cue(low, AliveCues)) { carried = null; return match.FullName; }
                 // A living rival who is not chief is wrong only when a lead cue appears from the
                 // name onward. Dead rivals and chiefs are never caught by this rule.
                 if (!(match.Dead || match.Chief) && !dying && Cue(low, LeadCues)
-                    && Leader(low, match)) return match.FullName;
+                    && Leader(low, match)) { carried = null; return match.FullName; }
             }
             // With no rival named, the carried rival is used once and then cleared. In "Skarn was
             // slain. He still hunts." the first sentence carries Skarn, and the second flags a

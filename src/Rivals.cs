@@ -148,6 +148,8 @@ namespace MidgardPlus.Minds
         public string Epithet = "";
         public int Born = 1;
         public int Wins;
+        // The part of Wins won from other rivals for rank, not from hunters.
+        public int DuelWins;
         public int PlayerKills;
         public int Escapes;
         public int Traits;
@@ -346,6 +348,7 @@ namespace MidgardPlus.Minds
             Hunted.Clear();
             Logs.Clear();
             Taunted.Clear();
+            Streaks.Clear();
         }
 
         // --- the people -----------------------------------------------------------------------------
@@ -1076,7 +1079,8 @@ namespace MidgardPlus.Minds
                 var character = body != null ? body.GetComponent<Character>() : null;
                 var view = body != null ? body.GetComponent<ZNetView>() : null;
                 if (character == null || view == null || !view.IsValid()) return;
-                character.SetLevel(Mathf.Clamp(level, 1, MostLevel(at)));
+                level = Mathf.Clamp(level, 1, MostLevel(at));
+                character.SetLevel(level);
                 Apply(view.GetZDO(), id, full, taunt, traits, level);
                 me.Message(MessageHud.MessageType.Center, TextApi.T("minds_rv_near", full));
                 var back = new ZPackage();

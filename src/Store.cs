@@ -226,7 +226,7 @@ namespace MidgardPlus.Minds
             {
                 // Example: Write(A, "1"), Write(B, "x"), Write(A, "2") queues [A, B], and A is
                 // written once with "2".
-                if (!Pending.ContainsKey(path)) Queue.Add(path);
+                if (!Queue.Contains(path)) Queue.Add(path);
                 Pending[path] = text ?? "";
                 // The thread is started inside the lock, so two callers cannot start two writers.
                 // It is a background thread and does not keep the program alive, which is why
@@ -272,17 +272,17 @@ namespace MidgardPlus.Minds
                     string path, text;
                     lock (Gate)
                     {
-                        // The oldest path and its text are taken out together under the lock. The
-                        // file is then saved outside it, so Write callers never wait on the disk.
+                        // The oldest path and its text are taken together under the lock. The file
+                        // is then saved outside it, so Write callers never wait on the disk, and
+                        // Read finds the text pending until it is saved or written again.
                         if (Queue.Count == 0) break;
                         path = Queue[0];
                         Queue.RemoveAt(0);
                         text = Pending[path];
-                        Pending.Remove(path);
                         _writing = true;
                     }
                     Save(path, text);
-                    lock (Gate) { _writing = false; }
+                    lock (Gate) { _writing = false; if (!Queue.Contains(path)) Pending.Remove(path); }
                 }
             }
         }

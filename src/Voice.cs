@@ -424,6 +424,14 @@ namespace MidgardPlus.Minds
                 {
                     _state = "failed";
                     Plugin.Log.LogWarning("Living Minds voice could not unpack " + package + ": " + unpackProblem);
+                    // A half-unpacked folder would count as present on every later run, so it goes.
+                    try
+                    {
+                        Directory.Delete(Path.Combine(folder, package), true);
+                    }
+                    catch (Exception)
+                    {
+                    }
                     _fetching = false;
                     yield break;
                 }
@@ -857,6 +865,11 @@ namespace MidgardPlus.Minds
             // The clip is always single-channel, at the job's sample rate.
             AudioClip clip = AudioClip.Create("MPM_Line", job.Samples.Length, 1, job.Rate, false);
             SetData.Invoke(clip, new object[] { job.Samples, 0 });
+            // The clip this one replaces is native memory that nothing else frees.
+            if (source.clip != null)
+            {
+                UnityEngine.Object.Destroy(source.clip);
+            }
             source.clip = clip;
             // AudioSource pitch also changes playback speed, so a pitch of 1.1 finishes about 9%
             // sooner than LastSeconds reports.

@@ -60,12 +60,12 @@ namespace MidgardPlus.Minds
             return text.ToString();
         }
 
-        /// <summary>True once a rival has won, killed, escaped, fallen or returned.</summary>
+        /// <summary>True once a rival has beaten a hunter, killed, escaped, fallen or returned.</summary>
         public static bool Fought(Rival rival)
         {
-            // Any one of these counts. Return clears FellDay and FellBy but sets Returned, so a
-            // rival that came back still counts as fought.
-            return rival.Wins + rival.PlayerKills + rival.Escapes > 0 || rival.FellDay > 0 || rival.Returned || (rival.FellBy ?? "").Length > 0;
+            // Any one of these counts, and wins for rank do not. Return clears FellDay and FellBy
+            // but sets Returned, so a rival that came back still counts as fought.
+            return rival.Wins - rival.DuelWins + rival.PlayerKills + rival.Escapes > 0 || rival.FellDay > 0 || rival.Returned || (rival.FellBy ?? "").Length > 0;
         }
 
         /// <summary>True when this exact player killed this rival in their world, not when the sentence says it and nothing happened.</summary>
@@ -102,10 +102,10 @@ namespace MidgardPlus.Minds
         public static string FactsOf(Rival rival, string playerKey)
         {
             // A fingerprint of the facts a taunt may use. For player "p1" with 2 wins, 1 kill, 0
-            // escapes, 1 scar, FellDay 0, not returned and weapon "Axe" it gives
-            // "p1|w2k1e0s1f0r0|Axe". Only the number of scars is part of it, not their names.
+            // escapes, 1 scar, FellDay 0, not returned, not chief and weapon "Axe" it gives
+            // "p1|w2k1e0s1f0r0c0|Axe". Only the number of scars is part of it, not their names.
             return playerKey + "|w" + rival.Wins + "k" + rival.PlayerKills + "e" + rival.Escapes +
-                   "s" + rival.Scars.Count + "f" + rival.FellDay + "r" + (rival.Returned ? 1 : 0) + "|" + rival.LastWeapon;
+                   "s" + rival.Scars.Count + "f" + rival.FellDay + "r" + (rival.Returned ? 1 : 0) + "c" + (rival.Chief ? 1 : 0) + "|" + rival.LastWeapon;
         }
 
         /// <summary>
@@ -330,6 +330,7 @@ namespace MidgardPlus.Minds
             var winner = upset ? low : high;
             var loser = upset ? high : low;
             winner.Wins++;
+            winner.DuelWins++;
             winner.Remember("I beat " + loser.FullName + " for rank");
             loser.Remember("I lost to " + winner.FullName + " for rank");
             return new RivalNews(NewsDuel, new[] { winner.FullName, loser.FullName });

@@ -187,7 +187,11 @@ namespace MidgardPlus.Minds.Tests
         {
             var rival = Warband.Make("rv_1", "Greydwarf", "Greydwarf", "BlackForest", 7);
             Assert.Equal(Warband.FirstMeeting, Warband.TauntChoices(rival, "p1"));
-            rival.Wins = 1;
+            var other = Warband.Make("rv_2", "Greydwarf", "Greydwarf", "BlackForest", 9);
+            Warband.Duel(new List<Rival> { rival, other }, "BlackForest", 1);
+            Assert.Equal(Warband.FirstMeeting, Warband.TauntChoices(rival, "p1"));
+            Assert.Equal(Warband.FirstMeeting, Warband.TauntChoices(other, "p1"));
+            rival.Wins++;
             rival.LastWeapon = "Axe";
             Assert.Equal(new[] { "minds_taunt_1", "minds_taunt_3", "minds_taunt_4", "minds_taunt_2" }, Warband.TauntChoices(rival, "p1"));
             var taunt = Warband.Taunt(rival, "p1", 3);
