@@ -183,17 +183,17 @@ namespace MidgardPlus.Minds
                 character = self.GetZDOID();
                 return true;
             }
-            ZNetPeer peerr = ZNet.instance.GetPeer(peer);
-            if (peerr == null)
+            ZNetPeer netPeer = ZNet.instance.GetPeer(peer);
+            if (netPeer == null)
             {
                 return false;
             }
             // The peer's reference position is only a first guess. It is replaced by the character
             // ZDO's position when that ZDO is known.
-            at = peerr.m_refPos;
-            name = peerr.m_playerName ?? "";
-            character = peerr.m_characterID;
-            ZDO who = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(peerr.m_characterID) : null;
+            at = netPeer.m_refPos;
+            name = netPeer.m_playerName ?? "";
+            character = netPeer.m_characterID;
+            ZDO who = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(netPeer.m_characterID) : null;
             long ownId = who != null ? who.GetLong(ZDOVars.s_playerID, 0L) : 0L;
             // A player ID of 0, or a missing character ZDO, gives a key built from "n_" and the
             // safe form of the name. Two players with the same name then share notes and deeds.
@@ -383,10 +383,10 @@ namespace MidgardPlus.Minds
                 return;
             }
 
-            NpcKind kindv = kind.Value;
+            NpcKind npcKind = kind.Value;
             // A folk of this hub speaks only once the village is minded;
             // any other person talks with whoever is close.
-            if (kindv == NpcKind.Villager && !Society.IsMinded(npc))
+            if (npcKind == NpcKind.Villager && !Society.IsMinded(npc))
             {
                 Fallback(sender, npc, "");
                 return;
@@ -401,9 +401,9 @@ namespace MidgardPlus.Minds
             }
 
             // A raven has no object of its own; it is keyed by its tag.
-            string npcKey = kindv == NpcKind.Raven
+            string npcKey = npcKind == NpcKind.Raven
                 ? "r_" + tag
-                : NpcKey(kindv, zdo, prefab);
+                : NpcKey(npcKind, zdo, prefab);
             // While a cold spell lasts, the client gets the localized cold line with "end_talk",
             // and no model call is made.
             double coldUntil;
@@ -440,27 +440,27 @@ namespace MidgardPlus.Minds
 
             // Only villagers look for a settlement, within Bridge.Reach of where they stand. For
             // everyone else place and village stay null.
-            Place place = kindv == NpcKind.Villager ? Bridge.Near(spot, Bridge.Reach) : null;
+            Place place = npcKind == NpcKind.Villager ? Bridge.Near(spot, Bridge.Reach) : null;
             VillageMind village = place != null ? Society.MindFor(place) : null;
             // Away from a settlement, the nearest village within reach is
             // still heard of.
             VillageMind heard = village;
             // Non-companions away from a settlement still hear of the nearest place within 600
             // units. That village is read from Store rather than through Society.MindFor.
-            if (heard == null && kindv != NpcKind.Companion)
+            if (heard == null && npcKind != NpcKind.Companion)
             {
                 Place any = Bridge.Near(spot, 600f);
                 heard = any != null ? Store.Village(any.Key) : null;
             }
             // A per-person mind, with its plan, bonds and notes, exists only for a villager inside
             // a minded village.
-            NpcMind mind = village != null && kindv == NpcKind.Villager ? Society.FolkOf(village, zdo) : null;
+            NpcMind mind = village != null && npcKind == NpcKind.Villager ? Society.FolkOf(village, zdo) : null;
             // Companions and other people keep an empty role.
             string role = "";
             string name;
             // Name and role come from different sources for each kind. Dvergr and other humanoids
             // fall to the default and use the tamed name or the shown name.
-            switch (kindv)
+            switch (npcKind)
             {
                 case NpcKind.Villager:
                     name = Names.For(zdo);
@@ -484,7 +484,7 @@ namespace MidgardPlus.Minds
             }
             // The seed comes from the stable npcKey, so the same person gets the same persona
             // across talks and restarts.
-            Persona persona = Personas.Make(name, kindv, role,
+            Persona persona = Personas.Make(name, npcKind, role,
                 village?.Name ?? "", village?.Clan ?? "",
                 Personas.Seed(npcKey));
 
@@ -492,7 +492,7 @@ namespace MidgardPlus.Minds
             // always follow the latest persona.
             NpcRecord record = Store.Npc(npcKey);
             record.Name = persona.Name;
-            record.Kind = kindv;
+            record.Kind = npcKind;
             record.Role = persona.Role;
             record.Village = village?.Name ?? "";
             PlayerNote note = record.Of(playerKey, playerName);
@@ -509,15 +509,15 @@ namespace MidgardPlus.Minds
             // empty ones are skipped, and at most 4 are kept.
             foreach (string q in (quests ?? "").Split('|'))
             {
-                string qq = Filter.Clean(q, 80);
-                if (qq.Length > 0 && aware.Quests.Count < 4)
+                string quest = Filter.Clean(q, 80);
+                if (quest.Length > 0 && aware.Quests.Count < 4)
                 {
-                    aware.Quests.Add(qq);
+                    aware.Quests.Add(quest);
                 }
             }
             // Only traders list wares. At most 12 localized names go into the prompt, but the full
             // list is kept for matching hint_item later.
-            List<string> wares = kindv == NpcKind.Trader ? Wares(prefab) : new List<string>();
+            List<string> wares = npcKind == NpcKind.Trader ? Wares(prefab) : new List<string>();
             if (wares.Count > 0)
             {
                 aware.Sells = string.Join(", ",
@@ -531,7 +531,7 @@ namespace MidgardPlus.Minds
                 Harmed = deeds != null && deeds.Harmed,
                 Insulted = hits,
                 Standing = standing,
-                OwnsCompanion = owns && kindv == NpcKind.Companion,
+                OwnsCompanion = owns && npcKind == NpcKind.Companion,
                 WorkOn = Bridge.ErrandsOn
             };
 
@@ -571,7 +571,7 @@ namespace MidgardPlus.Minds
             {
                 Sender = sender,
                 Npc = npc,
-                Kind = kindv,
+                Kind = npcKind,
                 Persona = persona,
                 Record = record,
                 Note = note,

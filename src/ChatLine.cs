@@ -432,21 +432,19 @@ namespace MidgardPlus.Minds
             package.Write(TextApi.Current() ?? "English");
 
             // What the player holds and wears, and the weather around them.
-            var me2 = Player.m_localPlayer;
-            // me2 is the same local player as me.
-            var weapon = me2.GetCurrentWeapon();
+            var weapon = me.GetCurrentWeapon();
             package.Write(weapon != null && weapon.m_shared != null
                 ? Shown(weapon.m_shared.m_name) : "");
-            package.Write(string.Join("|", me2.GetInventory().GetEquippedItems()
+            package.Write(string.Join("|", me.GetInventory().GetEquippedItems()
                 .Where(i => i != null && i.m_shared != null)
                 .Select(i => Shown(i.m_shared.m_name)).Take(6)));
             package.Write(EnvMan.instance != null ? EnvMan.instance.GetCurrentEnvironment()?.m_name ?? "" : "");
             // The flag is true only for a companion that Bridge reports as this player's own.
             var companionTarget = _target != null ? _target.GetComponent<Character>() : null;
-            package.Write(_kind == NpcKind.Companion && Bridge.CompanionOf(companionTarget, me2));
+            package.Write(_kind == NpcKind.Companion && Bridge.CompanionOf(companionTarget, me));
             var ravenSpoken = _target != null ? _target.GetComponent<Raven>() : null;
             package.Write(ravenSpoken != null ? (ravenSpoken.m_isMunin ? "munin" : "hugin") : "");
-            package.Write(_kind == NpcKind.Trader || _kind == NpcKind.Raven ? QuestWords(me2) : "");
+            package.Write(_kind == NpcKind.Trader || _kind == NpcKind.Raven ? QuestWords(me) : "");
             Brain.ToServer("MPM_Say", package);
         }
 

@@ -443,13 +443,13 @@ namespace MidgardPlus.Minds
                 // day than today. A crop planted today is therefore left standing.
                 if (ripe != null && ripe.m_respawnTimeMinutes <= 0f && slot.Day < input.Day)
                 {
-                    ZNetView rview = ripe.GetComponent<ZNetView>();
-                    if (rview != null && rview.IsValid() && ripe.m_itemPrefab != null)
+                    ZNetView ripeView = ripe.GetComponent<ZNetView>();
+                    if (ripeView != null && ripeView.IsValid() && ripe.m_itemPrefab != null)
                     {
                         string item = ripe.m_itemPrefab.name;
                         int amount = Math.Max(1, ripe.m_amount);
                         // Ownership is claimed before the pickable is destroyed through the scene.
-                        rview.ClaimOwnership();
+                        ripeView.ClaimOwnership();
                         ZNetScene.instance.Destroy(ripe.gameObject);
                         Round.Harvested(mind, slot, item, ItemToken(item), amount, "", 0, npc, input.Day);
                         Harvests++;

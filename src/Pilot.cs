@@ -873,7 +873,7 @@ namespace MidgardPlus.Minds
                     // or "- Only"; the match is case-sensitive.
                     Say("PROMPT facts: " + string.Join(" / ", Brain.LastSystem.Split('\n').Where(l => l.Contains("day") || l.StartsWith("Rules") || l.StartsWith("- Only"))));
                     string sentence = ChatLine.LastSaid;
-                    int played2 = Voice.Played;
+                    int played = Voice.Played;
                     // The same sentence spoken twice: the second play must come from the
                     // sound cache without asking the service for the voice or the clip.
                     Voice.Say(one.gameObject, sentence, Bridge.RoleOf(one.GetComponent<ZNetView>().GetZDO().m_uid), "pilot_cache",
@@ -881,11 +881,11 @@ namespace MidgardPlus.Minds
                     // Each play waits up to 30 s for Voice.Played to rise. The counter is read
                     // again between the two plays, so the second wait ends only on the second
                     // play.
-                    for (float w = 0f; Voice.Played == played2 && w < 30f; w += 0.5f) yield return new WaitForSecondsRealtime(0.5f);
-                    played2 = Voice.Played;
+                    for (float w = 0f; Voice.Played == played && w < 30f; w += 0.5f) yield return new WaitForSecondsRealtime(0.5f);
+                    played = Voice.Played;
                     Voice.Say(one.gameObject, sentence, Bridge.RoleOf(one.GetComponent<ZNetView>().GetZDO().m_uid), "pilot_cache",
                         NpcKind.Villager, false);
-                    for (float w = 0f; Voice.Played == played2 && w < 30f; w += 0.5f) yield return new WaitForSecondsRealtime(0.5f);
+                    for (float w = 0f; Voice.Played == played && w < 30f; w += 0.5f) yield return new WaitForSecondsRealtime(0.5f);
                     // The cached flag, time and voice printed here belong to the repeat play.
                     Say("CACHE second play of the same line: cached " + Voice.LastCached + ", made in "
                         + Voice.LastMade.ToString("0.00") + " s, voice " + Voice.LastVoice);
@@ -953,9 +953,9 @@ namespace MidgardPlus.Minds
             else Missed.Add("raven (none loaded)");
             // Any location whose prefab name contains Dvergr, in any letter case, counts; the
             // landing is 3 m above its centre.
-            if (Nearest(n => n.IndexOf("Dvergr", StringComparison.OrdinalIgnoreCase) >= 0, out Vector3 dvergr, out string dName))
+            if (Nearest(n => n.IndexOf("Dvergr", StringComparison.OrdinalIgnoreCase) >= 0, out Vector3 dvergr, out string dvergrName))
             {
-                Say("DVERGR going to " + dName + " at " + dvergr.ToString("0"));
+                Say("DVERGR going to " + dvergrName + " at " + dvergr.ToString("0"));
                 yield return Go(dvergr + new Vector3(0f, 3f, 0f), true);
                 // me is read once after the jump and used on every pass below.
                 Player me = Player.m_localPlayer;
@@ -983,7 +983,7 @@ namespace MidgardPlus.Minds
                     // Dverger are counted, so the missed line shows how many were loaded at all.
                     int seen = Character.GetAllCharacters().Count(c => c != null
                         && Utils.GetPrefabName(c.gameObject).StartsWith("Dverger", StringComparison.Ordinal));
-                    Missed.Add("dvergr (" + dName + " loaded " + seen + " Dvergr, none peaceful)");
+                    Missed.Add("dvergr (" + dvergrName + " loaded " + seen + " Dvergr, none peaceful)");
                 }
             }
             else Missed.Add("dvergr (no Dvergr location in this world)");

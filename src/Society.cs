@@ -272,11 +272,11 @@ namespace MidgardPlus.Minds
                 if (hours - at >= MindsSettings.PlanningHours.Value) { due = place.Key; break; }
             }
             if (due == null) return;
-            var place1 = places.First(p => p.Key == due);
+            var duePlace = places.First(p => p.Key == due);
             // The time is recorded before the round runs, so a round that falls back or fails
             // still waits the full interval.
             PlannedAt[due] = hours;
-            RunRound(place1, places, null);
+            RunRound(duePlace, places, null);
         }
 
         public static double HoursNow()
