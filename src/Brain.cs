@@ -95,14 +95,14 @@ namespace MidgardPlus.Minds
             rpc.Register<ZPackage>(RpcSay, OnSay);
             rpc.Register<ZPackage>(RpcReply, ChatLine.OnReply);
             rpc.Register<ZPackage>(RpcPart, ChatLine.OnPart);
-            rpc.Register<ZPackage>("MPM_Name", Names.OnName);
-            rpc.Register<ZPackage>("MPM_Tool", Tools.OnAsk);
-            rpc.Register<ZPackage>("MPM_ToolText", Tools.OnText);
+            rpc.Register<ZPackage>(Names.RpcName, Names.OnName);
+            rpc.Register<ZPackage>(Tools.RpcAsk, Tools.OnAsk);
+            rpc.Register<ZPackage>(Tools.RpcText, Tools.OnText);
             rpc.Register<ZPackage>(RpcBye, OnBye);
             rpc.Register<ZPackage>(RpcDeed, OnDeed);
             rpc.Register<ZPackage>(RpcNews, ChatLine.OnNews);
             rpc.Register<ZPackage>(RpcClear, OnClear);
-            rpc.Register<ZPackage>("MPM_Minded", Society.OnMinded);
+            rpc.Register<ZPackage>(Society.RpcMinded, Society.OnMinded);
             Rivals.Register(rpc);
         }
 

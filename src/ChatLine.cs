@@ -445,7 +445,7 @@ namespace MidgardPlus.Minds
             var ravenSpoken = _target != null ? _target.GetComponent<Raven>() : null;
             package.Write(ravenSpoken != null ? (ravenSpoken.m_isMunin ? "munin" : "hugin") : "");
             package.Write(_kind == NpcKind.Trader || _kind == NpcKind.Raven ? QuestWords(me) : "");
-            Brain.ToServer("MPM_Say", package);
+            Brain.ToServer(Brain.RpcSay, package);
         }
 
         /// <summary>A word to Munin or Hugin; the window opens if it is
@@ -585,7 +585,7 @@ namespace MidgardPlus.Minds
             {
                 var package = new ZPackage();
                 package.Write(_targetId);
-                Brain.ToServer("MPM_Bye", package);
+                Brain.ToServer(Brain.RpcBye, package);
             }
             if (_panel != null)
             {
@@ -849,7 +849,7 @@ namespace MidgardPlus.Minds
                 if (!Bridge.KnownVillageNear(at)) return;
                 var w = new ZPackage();
                 w.Write("theft"); w.Write(at);
-                Brain.ToServer("MPM_Deed", w);
+                Brain.ToServer(Brain.RpcDeed, w);
             }
             catch (Exception) { }
         }

@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -104,7 +105,7 @@ namespace MidgardPlus.Minds
             // package.
             pkg.Write(token ?? "");
             pkg.Write(count);
-            Brain.ToServer("MPM_Deed", pkg);
+            Brain.ToServer(Brain.RpcDeed, pkg);
         }
     }
     // ---- hands: the village builds, plants and harvests for real ----
@@ -304,7 +305,7 @@ namespace MidgardPlus.Minds
                         // The fields are copied into a list when the job is queued, so later
                         // changes to the order's collection do not change which slots the job
                         // visits.
-                        List<CropSlot> slots = System.Linq.Enumerable.ToList(order.Fields);
+                        List<CropSlot> slots = order.Fields.ToList();
                         string npc = order.Npc;
                         Work.Enqueue(() => Farm(input, slots, npc));
                         break;
@@ -456,7 +457,7 @@ namespace MidgardPlus.Minds
 
                         // The newest chronicle entry is broadcast and rumoured. With an empty
                         // chronicle, the rumour text is empty.
-                        News said = System.Linq.Enumerable.LastOrDefault(mind.Chronicle);
+                        News said = mind.Chronicle.LastOrDefault();
                         if (said != null && MindsSettings.Chronicle.Value) Society.Broadcast(mind, said);
                         Store.Rumour(mind.Name, said != null ? Society.English(said) : "", input.Day);
                     }
@@ -701,8 +702,8 @@ namespace MidgardPlus.Minds
             bool failed = false;
 
             // Both fields are always tried, even if the first one fails.
-            saved |= Put(_chat, path, "chat", ref failed);
-            saved |= Put(_voice, path, "voice", ref failed);
+            saved |= Put(_chat, path, KeyStore.Chat, ref failed);
+            saved |= Put(_voice, path, KeyStore.VoiceName, ref failed);
 
             // A failure and an empty pair both show the same "none" text; any successful write
             // with no failure shows "saved".

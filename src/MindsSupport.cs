@@ -20,7 +20,7 @@ namespace MidgardPlus.Minds
     /// </summary>
     public sealed class Place
     {
-        public object Raw;        // the skeleton's VillagePlace
+        public object Raw;        // MidgardPlus's VillagePlace
         public Vector3 Centre;
         /// <summary>
         /// Falls back to the rounded centre coordinates when the add-on gives no key; see Wrap.
@@ -298,7 +298,7 @@ namespace MidgardPlus.Minds
 
         // ---- the door ---------------------------------------------------------
 
-        // Hand a talking villager to the skeleton's own door, so the menu stays
+        // Hand a talking villager to MidgardPlus's own door, so the menu stays
         // the only place that owns the room behind it. Go(3) skips to the work page.
         public static bool OpenVillageTalk(Character speaker, bool work)
         {
@@ -329,7 +329,7 @@ namespace MidgardPlus.Minds
             return _village == null ? null : AccessTools.Method(_village, "KilledVillager", new[] { typeof(ZDOID), typeof(string), typeof(string) });
         }
 
-        // Near an edge, with a touch of grace for the outskirts: the skeleton's
+        // Near an edge, with a touch of grace for the outskirts: MidgardPlus's
         // own check is exact, and a man should not lose the conversation in a step.
         public static bool KnownVillageNear(Vector3 at)
         {

@@ -410,12 +410,12 @@ namespace MidgardPlus.Minds
                 + " kills=" + made.PlayerKills + " chief=" + made.Chief + " scars=" + string.Join(",", made.Scars)
                 + " traits=" + made.Traits);
             // The ZDO reads fall back to "" and 0 when a key was never written.
-            Say("RIVAL zdo: name=" + zdo.GetString("MPM_RivalName", "") + " affix=" + zdo.GetInt("MP_Affix", 0)
+            Say("RIVAL zdo: name=" + zdo.GetString(Rivals.NameKey, "") + " affix=" + zdo.GetInt("MP_Affix", 0)
                 + " more=" + zdo.GetInt("MP_AffixMore", 0) + " level=" + foe.GetLevel()
                 + " hover=" + foe.GetHoverName());
             Say("RIVAL memory: " + string.Join(" | ", made.Memory));
             Say("RIVAL taunt asked of the service: " + Rivals.LastTaunt
-                + " zdo taunt=" + zdo.GetString("MPM_RivalTaunt", ""));
+                + " zdo taunt=" + zdo.GetString(Rivals.TauntKey, ""));
             // The player is put 5 m in front of the rival, facing it, six seconds before the
             // screenshot.
             me.TeleportTo(foe.transform.position + foe.transform.forward * 5f + Vector3.up,

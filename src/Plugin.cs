@@ -63,7 +63,7 @@ namespace MidgardPlus.Minds
             }
 
             Registered = true;
-            TextApi.AddTranslations(System.Reflection.Assembly.GetExecutingAssembly(), "MidgardPlusMinds.Translations.");
+            TextApi.AddTranslations(System.Reflection.Assembly.GetExecutingAssembly(), Words.Prefix);
             MindsSettings.Bind(this);
             Voice.Bind(Config);
             MindsSettings.Publish();
@@ -166,7 +166,7 @@ namespace MidgardPlus.Minds
                 // The console line only reports that the request was sent, not whether the server
                 // acted on it.
                 var p = new ZPackage(); p.Write(0);
-                Brain.ToServer("MPM_Clear", p);
+                Brain.ToServer(Brain.RpcClear, p);
                 args.Context?.AddString("Living Minds: asked the server to clear the village built pieces.");
             });
             Tools.Register();

@@ -535,7 +535,7 @@ namespace MidgardPlus.Minds
                     {
                         if (!Brain.Where(peer, out var their, out _, out _, out _)) continue;
                         if (at != Vector3.zero && Utils.DistanceXZ(their, at) > 300f) continue;
-                        Brain.ToPeer(peer, "MPM_News", package);
+                        Brain.ToPeer(peer, Brain.RpcNews, package);
                     }
                 }
             }

@@ -499,7 +499,7 @@ namespace MidgardPlus.Minds
                 // Only peers whose position is known and within 250 units of the centre receive
                 // the news.
                 if (Brain.Where(peer, out Vector3 pos, out string _, out string _, out ZDOID _) && Utils.DistanceXZ(pos, centre) <= 250f)
-                    Brain.ToPeer(peer, "MPM_News", package);
+                    Brain.ToPeer(peer, Brain.RpcNews, package);
             }
         }
 

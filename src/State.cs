@@ -7,6 +7,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace MidgardPlus.Minds
 {
@@ -162,8 +163,7 @@ namespace MidgardPlus.Minds
             // Takes the three strongest bonds by size first and only then drops the mild ones, so
             // fewer than three lines can come back. With A 40, B -20, C 10 and D 5, the result is
             // "friends with A" and "a grudge against B".
-            foreach (KeyValuePair<string, int> pair in System.Linq.Enumerable.Take(
-                System.Linq.Enumerable.OrderByDescending(Bonds, p => Math.Abs(p.Value)), 3))
+            foreach (KeyValuePair<string, int> pair in Bonds.OrderByDescending(p => Math.Abs(p.Value)).Take(3))
             {
                 if (pair.Value >= 15)
                 {

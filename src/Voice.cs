@@ -650,7 +650,7 @@ namespace MidgardPlus.Minds
         {
             // The key is combined by Service.KeyFrom from the saved "voice" key and the
             // environment variable named in CloudKeyVariable.
-            string key = Service.KeyFrom(KeyStore.Get(KeyStore.DefaultPath(), "voice"), CloudKeyVariable.Value, Environment.GetEnvironmentVariable);
+            string key = Service.KeyFrom(KeyStore.Get(KeyStore.DefaultPath(), KeyStore.VoiceName), CloudKeyVariable.Value, Environment.GetEnvironmentVariable);
             bool eleven = Source.Value == ElevenName;
             // Trimmed, with any trailing slash removed, so the service path can be appended; empty
             // means the service's default address.
