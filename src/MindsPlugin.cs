@@ -292,8 +292,7 @@ namespace MidgardPlus.Minds
                                 continue;
                             }
                             // Each queued lambda captures its own plan and the round's input.
-                            PiecePlan plan = one;
-                            Work.Enqueue(() => Put(input, plan));
+                            Work.Enqueue(() => Put(input, one));
                         }
                         break;
                     }
@@ -429,8 +428,8 @@ namespace MidgardPlus.Minds
             // The cultivate terrain op is fetched once per job and used to till under every new
             // sapling. If it is missing, saplings are planted without tilling.
             TerrainOp tilled = null;
-            if (ObjectDB.instance != null && ObjectDB.instance.TryGetTerrainOp("cultivate_v2", out TerrainOp cv2))
-                tilled = cv2;
+            if (ObjectDB.instance != null && ObjectDB.instance.TryGetTerrainOp("cultivate_v2", out TerrainOp cultivate))
+                tilled = cultivate;
 
             foreach (CropSlot slot in slots)
             {

@@ -425,7 +425,7 @@ namespace MidgardPlus.Minds
             var body = template != null ? template.GetComponent<Character>() : null;
             if (body == null || body.IsBoss() || body is Player) return;
 
-            var kind_ = Brain.Localized(body.m_name);
+            var creature = Brain.Localized(body.m_name);
             var book = Book();
 
             // The rival the creature carries is in its ZDO.
@@ -461,32 +461,22 @@ namespace MidgardPlus.Minds
                 if (!Warband.Rises(beat, false, chance, seed))
                 {
                     Streaks[streakKey] = beaten + 1;
-                    Plugin.Log.LogInfo("Living Minds: a " + kind_ + " " + (beat ? "beat" : "escaped") + " "
+                    Plugin.Log.LogInfo("Living Minds: a " + creature + " " + (beat ? "beat" : "escaped") + " "
                         + fight.PlayerName + " but did not rise as a rival this time (chance " + chance
                         + "%, the next one of its kind rises easier).");
                     return;
                 }
                 Streaks.Remove(streakKey);
                 var newId = "rv_" + Keys.Number(id.UserID) + "_" + id.ID.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                var rivalPrefab = prefab;
-                var rivalKind = kind_;
-                var rivalBiome = biome;
                 var worldUid = ZNet.instance.GetWorldUID().ToString(System.Globalization.CultureInfo.InvariantCulture);
-                {
-                    var origin = id;
-                    rival = Warband.Make(newId, rivalPrefab, rivalKind, rivalBiome, Personas.Seed(worldUid + origin));
-                }
+                rival = Warband.Make(newId, prefab, creature, biome, Personas.Seed(worldUid + id));
                 rival.ZdoUser = id.UserID;
                 rival.ZdoId = id.ID;
                 rival.Born = zdo != null ? Mathf.Max(1, zdo.GetInt(ZDOVars.s_level, 1)) : 1;
                 rival.RoseDay = Mathf.Max(1, Brain.EnvDay());
                 book.Add(rival);
-                {
-                    var news = new List<RivalNews>();
-                    news.Add(new RivalNews("minds_rv_rise", new string[] { rival.FullName, kind_, Warband.BiomeKey(biome) }));
-                    Tell(news, at);
-                    PostJob(at);
-                }
+                Tell(new List<RivalNews> { new RivalNews("minds_rv_rise", new string[] { rival.FullName, creature, Warband.BiomeKey(biome) }) }, at);
+                PostJob(at);
             }
 
             Tell(beat ? Warband.Beat(rival, fight, true, seed) : Warband.Escaped(rival, fight), at);
@@ -495,13 +485,13 @@ namespace MidgardPlus.Minds
             var taunt = Warband.Taunt(rival, fight.PlayerKey, seed >> 3);
             rival.Taunt = Words.Format(fight.Language, taunt.Key, taunt.Args);
             rival.TauntLanguage = fight.Language;
-            Store.Rumour("", Warband.Gossip(rival, kind_), Brain.EnvDay());
+            Store.Rumour("", Warband.Gossip(rival, creature), Brain.EnvDay());
             _dirty = true;
             Save();
 
             Note(kind, rival);
             Mark(rival, zdo);
-            AskTaunt(rival, kind_, fight.PlayerKey, fight.PlayerName, fight.Language, zdo);
+            AskTaunt(rival, creature, fight.PlayerKey, fight.PlayerName, fight.Language, zdo);
         }
 
         private static void Note(string kind, Rival rival)
